@@ -7,8 +7,10 @@
  */
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using QuanoNix.Models;
 using QuanoNix.Services;
 using QuanoNix.Views;
@@ -27,11 +29,34 @@ namespace QuanoNix
 
         public static bool StartInTray { get; private set; }
 
+        public App()
+        {
+            DispatcherUnhandledException += (_, e) =>
+            {
+                MessageBox.Show("Something went wrong, but QuanoNix can keep running.\n\n" + e.Exception.Message,
+                    "QuanoNix", MessageBoxButton.OK, MessageBoxImage.Warning);
+                // Marking the exception handled keeps the dispatcher running, so the app carries on
+                // after the message box is closed.
+                e.Handled = true;
+            };
+        }
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
             AppPaths.Ensure();
             Settings.Load();
+
+            if (e.Args.Any(a => a.ToLowerInvariant() == CliCheck.Argument))
+            {
+                // -1 attaches to the parent process's console, so the check's output appears in
+                // the terminal that launched it; the check's result becomes the exit code.
+                AttachConsole(-1);
+                Rules = RuleStore.Load();
+                ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                Shutdown(CliCheck.Run());
+                return;
+            }
 
             // This path exits before ClaimInstance, so an unattended clean runs even while another
             // instance is open.
@@ -82,6 +107,21 @@ namespace QuanoNix
             Rules = RuleStore.Load();
 
             ClaimInstance();
+            HotkeyService.Register();
+
+            bool runCheckNow = e.Args.Contains("--check"), runCleanNow = e.Args.Contains("--clean");
+            if (runCleanNow || runCheckNow)
+            {
+                // The main window opens from StartupUri after OnStartup returns, so the request
+                // waits until it is loaded.
+                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+                {
+                    if (QuanoNix.MainWindow.Instance is not { } win) return;
+                    win.ShowFromTray();
+                    if (runCheckNow) win.OpenOneClickScan();
+                    else win.OpenCleanAndScan();
+                }));
+            }
         }
 
         private void ClaimInstance()
@@ -140,9 +180,13 @@ namespace QuanoNix
 
         protected override void OnExit(ExitEventArgs e)
         {
+            HotkeyService.Unregister();
             TrayIcon.Stop();
             ReleaseInstanceLock();
             base.OnExit(e);
         }
+
+        [DllImport("kernel32.dll")]
+        private static extern bool AttachConsole(int processId);
     }
 }

@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using QuanoNix.Models;
 using QuanoNix.Services;
-using Dialog = QuanoNix.Dialog;
+using Dialog = QuanoNix.Views.Dialog;
 
 namespace QuanoNix.Views;
 

@@ -1,0 +1,34 @@
+/*
+ * The console check behind --console-check: it measures the junk that the enabled cleaning rules
+ * would remove, prints the total, and returns 0 when there is none, 1 when there is some, and 2
+ * when the check itself failed.
+ */
+using QuanoNix.Models;
+
+namespace QuanoNix.Services;
+
+public static class CliCheck
+{
+    public const string Argument = "--console-check";
+
+    public static int Run() => Run(App.Rules, App.Settings.Current, Console.Out);
+
+    public static int Run(RuleSet rules, AppSettings settings, TextWriter output)
+    {
+        try
+        {
+            var enabled = rules.Rules
+                .Where(r => !r.Advanced || settings.ShowAdvanced)
+                .Where(r => settings.RuleEnabled.TryGetValue(r.Id, out var on) ? on : r.DefaultEnabled)
+                .ToList();
+            var scan = new Scanner().Scan(enabled, settings.Exclusions, null, CancellationToken.None);
+            output.WriteLine($"QuanoNix check: {scan.Items.Count} junk files, {PathUtil.FormatSize(scan.TotalBytes)}");
+            return scan.Items.Count == 0 ? 0 : 1;
+        }
+        catch (Exception ex)
+        {
+            output.WriteLine("QuanoNix check failed: " + ex.Message);
+            return 2;
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using QuanoNix.Models;
+using QuanoNix.Services;
+using Xunit;
+
+namespace QuanoNix.Tests;
+
+public class PathUtilTests
+{
+    [Theory]
+    [InlineData(0, "0 B")]
+    [InlineData(1023, "1023 B")]
+    [InlineData(1024, "1 KB")]
+    [InlineData(1536, "1.5 KB")]
+    [InlineData(5L * 1024 * 1024 * 1024, "5.00 GB")]
+    public void FormatSize_PicksTheUnit(long bytes, string expected) =>
+        Assert.Equal(expected, PathUtil.FormatSize(bytes).Replace(',', '.'));
+
+    [Theory]
+    [InlineData(@"C:\Temp\a.txt", @"C:\Temp", true)]
+    [InlineData(@"c:/temp/sub/a.txt", @"C:\Temp\", true)]
+    [InlineData(@"C:\Temp", @"C:\Temp", true)]
+    [InlineData(@"C:\Temp2\a.txt", @"C:\Temp", false)]
+    [InlineData(@"C:\Te", @"C:\Temp", false)]
+    public void IsUnder_MatchesWholeFolders(string path, string folder, bool expected) =>
+        Assert.Equal(expected, PathUtil.IsUnder(path, folder));
+}
+
+public class CleaningTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("qnx").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private string Make(string relative, int ageDays = 30)
+    {
+        var path = Path.Combine(_root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "junk!");
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-ageDays));
+        return path;
+    }
+
+    [Fact]
+    public void ScanThenClean_RemovesOldJunkOutsideExclusions()
+    {
+        var old = Make(Path.Combine("cache", "sub", "old.tmp"));
+        var fresh = Make(Path.Combine("cache", "fresh.tmp"), 0);
+        var kept = Make(Path.Combine("cache", "keep", "x.tmp"));
+        var rule = new CleanRule
+        {
+            Id = "t", Name = "Test", MinAgeDays = 2,
+            Targets = { new CleanTarget { Path = Path.Combine(_root, "cache"), Recurse = true } },
+        };
+
+        var scan = new Scanner().Scan(new[] { rule }, new List<string> { Path.Combine(_root, "cache", "keep") }, null, CancellationToken.None);
+        Assert.Equal(new[] { old }, scan.Items.Select(i => i.FullPath));
+        Assert.Equal(5, scan.TotalBytes);
+
+        var result = new Cleaner().Clean(scan.Items, false, null, CancellationToken.None, scan.Roots);
+        Assert.Equal(1, result.Deleted);
+        Assert.Equal(5, result.FreedBytes);
+        Assert.False(File.Exists(old));
+        Assert.False(Directory.Exists(Path.GetDirectoryName(old)));
+        Assert.True(File.Exists(fresh) && File.Exists(kept));
+        Assert.True(Directory.Exists(Path.Combine(_root, "cache")));
+    }
+}
