@@ -65,3 +65,24 @@ public class CleaningTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(_root, "cache")));
     }
 }
+
+public class DiskAnalyzerTests
+{
+    [Fact]
+    public void Analyze_SizesChildrenLargestFirstWithShares()
+    {
+        var root = Directory.CreateTempSubdirectory("qnx").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(root, "big"));
+            File.WriteAllBytes(Path.Combine(root, "big", "a.bin"), new byte[300]);
+            File.WriteAllBytes(Path.Combine(root, "small.bin"), new byte[100]);
+
+            var rows = DiskAnalyzerService.Analyze(root, CancellationToken.None, null);
+            Assert.Equal(new[] { "big", "small.bin" }, rows.Select(r => r.Name));
+            Assert.Equal(new[] { 75.0, 25.0 }, rows.Select(r => r.Percent));
+            Assert.True(rows[0].IsDirectory);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}
