@@ -3,31 +3,28 @@
  * would remove, prints the total, and returns 0 when there is none, 1 when there is some, and 2
  * when the check itself failed.
  */
-using QuanoNix.Models;
-
 namespace QuanoNix.Services;
 
 public static class CliCheck
 {
     public const string Argument = "--console-check";
 
-    public static int Run() => Run(App.Rules, App.Settings.Current, Console.Out);
-
-    public static int Run(RuleSet rules, AppSettings settings, TextWriter output)
+    public static int Run()
     {
         try
         {
-            var enabled = rules.Rules
+            var settings = App.Settings.Current;
+            var enabled = App.Rules.Rules
                 .Where(r => !r.Advanced || settings.ShowAdvanced)
                 .Where(r => settings.RuleEnabled.TryGetValue(r.Id, out var on) ? on : r.DefaultEnabled)
                 .ToList();
             var scan = new Scanner().Scan(enabled, settings.Exclusions, null, CancellationToken.None);
-            output.WriteLine($"QuanoNix check: {scan.Items.Count} junk files, {PathUtil.FormatSize(scan.TotalBytes)}");
+            Console.WriteLine($"QuanoNix check: {scan.Items.Count} junk files, {PathUtil.FormatSize(scan.TotalBytes)}");
             return scan.Items.Count == 0 ? 0 : 1;
         }
         catch (Exception ex)
         {
-            output.WriteLine("QuanoNix check failed: " + ex.Message);
+            Console.WriteLine("QuanoNix check failed: " + ex.Message);
             return 2;
         }
     }

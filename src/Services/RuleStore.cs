@@ -28,7 +28,7 @@ public static class RuleStore
         return LoadBuiltIn();
     }
 
-    public static RuleSet LoadBuiltIn()
+    private static RuleSet LoadBuiltIn()
     {
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("QuanoNix.Data.rules.json")!;
         return JsonSerializer.Deserialize<RuleSet>(stream, Options) ?? new();
