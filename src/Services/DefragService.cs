@@ -7,6 +7,12 @@ namespace QuanoNix.Services;
 public sealed class DriveRow
 {
     public string Letter { get; set; } = "";
+    public string Media { get; set; } = "";
+    public bool IsSsd => Media == "SSD";
+    public string Free { get; set; } = "";
+    public string Size { get; set; } = "";
+    /// <summary>The last analysis or optimisation outcome, e.g. "4% fragmented".</summary>
+    public string Result { get; set; } = "";
 }
 
 public static class DefragService

@@ -9,7 +9,7 @@ namespace QuanoNix.Services;
 
 public sealed class Scanner
 {
-    public const string RecycleBinPath = "::RecycleBin";
+    public const string RecycleBinPath = "Recycle Bin";
 
     public ScanReport Scan(IEnumerable<CleanRule> rules, IList<string> exclusions, IProgress<string>? progress, CancellationToken ct)
     {

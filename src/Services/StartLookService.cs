@@ -158,7 +158,7 @@ public static class StartLookService
     /// case-sensitive, and any other name throws NotSupportedException, which Read and Restore
     /// catch for each value.
     /// </summary>
-    private static RegistryKey Root(string hive) => hive switch
+    internal static RegistryKey Root(string hive) => hive switch
     {
         "hkcu" => Registry.CurrentUser,
         "hklm" => Registry.LocalMachine,
