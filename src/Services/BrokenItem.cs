@@ -15,6 +15,8 @@ public sealed class BrokenItem : INotifyPropertyChanged
     public string Kind { get; init; } = "";
     public string FullPath { get; init; } = "";
     public string Detail { get; init; } = "";
+    public string Scope { get; init; } = "";
+    public string Target { get; init; } = "";
 
     private bool _isChecked = true;
     public bool IsChecked

@@ -24,9 +24,9 @@ namespace QuanoNix.Services
     {
         private const int BufferSize = 1024 * 1024;   // 1 MB at a time
 
-        public static (int ok, List<(string path, string reason)> skipped) Shred(IReadOnlyList<string> files, int passes,
+        public static (int ok, List<(string file, string reason)> skipped) Shred(IReadOnlyList<string> files, int passes,
                                                                                 IProgress<string>? progress,
-                                                                                CancellationToken ct)
+                                                                                CancellationToken ct = default)
         {
             var skipped = new List<(string, string)>();
             int ok = 0;
