@@ -271,3 +271,23 @@ public class NetworkAndUpdateTests
     [InlineData(@"ACPI\PNP0C0A", null)]
     public void DriverCatalog_SearchKey(string hardwareId, string? key) => Assert.Equal(key, CatalogService.SearchKey(hardwareId));
 }
+
+public class SelfUpdateTests : TempTree
+{
+    [Fact]
+    public async Task FolderFeed_OffersNewerPackageAndRefusesAChangedOne()
+    {
+        var package = FileOf("feed/QuanoNix-99.zip", "package");
+        var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(package)));
+        FileOf("feed/update.json", $"{{\"version\":\"99.0\",\"file\":\"QuanoNix-99.zip\",\"sha256\":\"{sha.ToLowerInvariant()}\"}}");
+        var feed = Path.Combine(Root, "feed");
+
+        var check = await UpdateService.CheckAsync(feed, CancellationToken.None);
+        Assert.Equal(UpdateStatus.Available, check.Status);
+        Assert.True(File.Exists(await UpdateService.FetchAsync(feed, check, null, CancellationToken.None)));
+
+        File.WriteAllText(package, "altered");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateService.FetchAsync(feed, check, null, CancellationToken.None));
+        Assert.Equal(UpdateStatus.Failed, (await UpdateService.CheckAsync("http://localhost:1/", CancellationToken.None)).Status);
+    }
+}
