@@ -40,7 +40,7 @@ public sealed class LeftoverScanner
     {
         var report = new LeftoverReport();
         var install = PathUtil.Expand(program.InstallLocation).TrimEnd('\\', '/');
-        if (install.Length > 0 && Directory.Exists(install) && IsSafeTarget(install))
+        if (install.Length > 0 && Directory.Exists(install))
             AddFolder(report, install, "Program folder");
 
         var names = NameKeys(program);
@@ -112,13 +112,7 @@ public sealed class LeftoverScanner
     private static void AddFolder(LeftoverReport report, string dir, string category)
     {
         if (!IsSafeTarget(dir) || report.Items.Any(i => i.Kind == LeftoverKind.File && PathUtil.IsUnder(dir, i.Target))) return;
-        long size = 0;
-        try
-        {
-            var options = new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
-            size = new DirectoryInfo(dir).EnumerateFiles("*", options).Sum(f => f.Length);
-        }
-        catch { /* the size is only shown */ }
+        var size = DiskAnalyzerService.GetDirectorySize(dir, CancellationToken.None);
         report.Items.Add(new LeftoverItem { Kind = LeftoverKind.File, Category = category, Target = dir, SizeBytes = size });
     }
 
