@@ -80,7 +80,7 @@ public static class DebloatService
         var lines = new List<string>();
         try
         {
-            await ProcessRunner.RunAsync("dism.exe", "/English /Online /Get-Features /Format:Table", new LineSink(lines), ct);
+            await ProcessRunner.RunAsync("dism.exe", "/English /Online /Get-Features /Format:Table", new SyncProgress(l => { lock (lines) lines.Add(l); }), ct);
         }
         catch (Exception) when (!ct.IsCancellationRequested) { }
         foreach (var line in lines)
@@ -119,10 +119,5 @@ public static class DebloatService
         Thread.Sleep(1500);
         if (Process.GetProcessesByName("explorer").Length == 0)
             Process.Start(new ProcessStartInfo("explorer.exe") { UseShellExecute = true });
-    }
-
-    private sealed class LineSink(List<string> lines) : IProgress<string>
-    {
-        public void Report(string value) { lock (lines) lines.Add(value); }
     }
 }

@@ -163,10 +163,4 @@ public sealed class OneClickScanService
         await DefragService.OptimizeAsync(drive, progress, ct);
         drive.Result = drive.IsSsd ? "trimmed" : "defragmented";
     }
-
-    /// <summary>Calls back on the reporting thread, unlike Progress, which posts to a context.</summary>
-    private sealed class SyncProgress(Action<string> report) : IProgress<string>
-    {
-        public void Report(string value) => report(value);
-    }
 }
