@@ -1,6 +1,7 @@
 /*
  * User preferences plus figures from the last clean, each given a default so a newly constructed
- * instance is usable before any saved values are applied.
+ * instance is usable before any saved values are applied. RuleOn and EnabledRules read the rule
+ * choices the same way for every junk scan.
  */
 using System.Collections.Generic;
 
@@ -25,6 +26,13 @@ public sealed class AppSettings
     /// yet.
     /// </summary>
     public Dictionary<string, bool> RuleEnabled { get; set; } = new();
+
+    /// <summary>The user's choice for a rule, or the rule's default when none is stored.</summary>
+    public bool RuleOn(CleanRule rule) => RuleEnabled.TryGetValue(rule.Id, out var on) ? on : rule.DefaultEnabled;
+
+    /// <summary>The rules a junk scan runs: switched on, and advanced ones only when they are shown.</summary>
+    public List<CleanRule> EnabledRules(IEnumerable<CleanRule> rules) =>
+        rules.Where(r => (!r.Advanced || ShowAdvanced) && RuleOn(r)).ToList();
 
     public long LastFreedBytes { get; set; }
     public int LastDeletedCount { get; set; }

@@ -35,7 +35,7 @@ public static class AutoCleanService
             // Only simple, low-risk rules that the customer has switched on.
             var active = App.Rules.Rules.Where(r =>
                 !r.Advanced && !r.IsRecycleBin && !string.Equals(r.Group, "Privacy", StringComparison.OrdinalIgnoreCase) &&
-                (s.RuleEnabled.TryGetValue(r.Id, out var on) ? on : r.DefaultEnabled)).ToList();
+                s.RuleOn(r)).ToList();
 
             // Scan with the same knobs the customer used in Smart Clean, so a group off in the
             // picker is off here too.

@@ -14,10 +14,7 @@ public static class CliCheck
         try
         {
             var settings = App.Settings.Current;
-            var enabled = App.Rules.Rules
-                .Where(r => !r.Advanced || settings.ShowAdvanced)
-                .Where(r => settings.RuleEnabled.TryGetValue(r.Id, out var on) ? on : r.DefaultEnabled)
-                .ToList();
+            var enabled = settings.EnabledRules(App.Rules.Rules);
             var scan = new Scanner().Scan(enabled, settings.Exclusions, null, CancellationToken.None);
             Console.WriteLine($"QuanoNix check: {scan.Items.Count} junk files, {PathUtil.FormatSize(scan.TotalBytes)}");
             return scan.Items.Count == 0 ? 0 : 1;

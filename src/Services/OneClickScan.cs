@@ -51,8 +51,7 @@ public sealed class OneClickScanService
     public OneClickScanService(IEnumerable<CleanRule> rules, AppSettings settings)
     {
         _settings = settings;
-        _rules = rules.Where(r => !r.Advanced || settings.ShowAdvanced)
-            .Where(r => settings.RuleEnabled.TryGetValue(r.Id, out var on) ? on : r.DefaultEnabled).ToList();
+        _rules = settings.EnabledRules(rules);
     }
 
     public async Task<OneClickScanResult> ScanAsync(IProgress<OneClickProgress>? progress, CancellationToken ct)

@@ -32,7 +32,7 @@ public partial class CleanView : UserControl
                     Content = rule.Name,
                     ToolTip = rule.Description,
                     Margin = new Thickness(0, 2, 0, 2),
-                    IsChecked = settings.RuleEnabled.TryGetValue(rule.Id, out var on) ? on : rule.DefaultEnabled,
+                    IsChecked = settings.RuleOn(rule),
                 };
                 box.Click += (_, _) => { settings.RuleEnabled[rule.Id] = box.IsChecked == true; App.Settings.Save(); };
                 _boxes.Add((rule, box));

@@ -1031,10 +1031,7 @@ public partial class SetupView : UserControl
     private static (CleanResult? Result, string Message) CleanJunk(CancellationToken ct)
     {
         var settings = App.Settings.Current;
-        var rules = App.Rules.Rules
-            .Where(r => !r.Advanced || settings.ShowAdvanced)
-            .Where(r => settings.RuleEnabled.TryGetValue(r.Id, out var on) ? on : r.DefaultEnabled)
-            .ToList();
+        var rules = settings.EnabledRules(App.Rules.Rules);
 
         if (rules.Count == 0)
         {
