@@ -124,7 +124,8 @@ public static class UninstallerService
                 handedOver = true;
                 await Task.Delay(1000, ct);
             }
-            outcome.Completed |= handedOver || !StillListed(program);
+            outcome.StillInstalled = StillListed(program);
+            outcome.Completed |= handedOver || !outcome.StillInstalled;
         }
         catch (OperationCanceledException)
         {
@@ -133,7 +134,6 @@ public static class UninstallerService
             return outcome;
         }
 
-        outcome.StillInstalled = StillListed(program);
         outcome.Message = outcome.ExitCode == 1602 ? "The uninstall was cancelled."
             : IsSuccessCode(outcome.ExitCode) ? $"The uninstaller of {program.Name} finished."
             : $"The uninstaller ended with code {outcome.ExitCode}.";
