@@ -140,7 +140,7 @@ public sealed class LeftoverScanner
                 using (service)
                 {
                     var exe = (service["PathName"] as string ?? "").Trim().Trim('"');
-                    if (PathUtil.IsUnder(exe.Split('"')[0], install) || exe.StartsWith(install + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (PathUtil.IsUnder(exe.Split('"')[0], install))
                         report.Items.Add(new LeftoverItem { Kind = LeftoverKind.Service, Category = "Service", Target = (string)service["Name"] });
                 }
         }

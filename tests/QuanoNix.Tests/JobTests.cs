@@ -216,7 +216,10 @@ public class NetworkAndUpdateTests
                     try
                     {
                         if (context.Request.Url!.AbsolutePath == "/__up")
-                            Interlocked.Add(ref uploaded, context.Request.InputStream.CopyToAsync(Stream.Null).ContinueWith(_ => context.Request.ContentLength64).Result);
+                        {
+                            context.Request.InputStream.CopyTo(Stream.Null);
+                            Interlocked.Add(ref uploaded, context.Request.ContentLength64);
+                        }
                         else
                         {
                             var bytes = long.Parse(context.Request.QueryString["bytes"]!);
