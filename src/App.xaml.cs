@@ -54,6 +54,7 @@ namespace QuanoNix
                 AttachConsole(-1);
                 Rules = RuleStore.Load();
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                StartupUri = null;
                 Shutdown(CliCheck.Run());
                 return;
             }
@@ -87,7 +88,8 @@ namespace QuanoNix
                         UseShellExecute = true,
                     });
                     // This process shuts down before ClaimInstance, so it never holds the mutex
-                    // that the elevated copy will claim.
+                    // that the elevated copy will claim. No main window opens here.
+                    StartupUri = null;
                     Shutdown();
                     return;
                 }
