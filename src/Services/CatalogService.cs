@@ -531,7 +531,7 @@ public static class CatalogService
     /// <summary>
     /// Many catalog rows omit the version column but carry it in the title (“Driver (RndisMPagApp), 5.50.13793.0”).
     /// </summary>
-    private static Version? ParseVersionFromTitle(string title)
+    public static Version? ParseVersionFromTitle(string title)
     {
         // The optional parenthesis and spaces after the number let a title ending "(1.2)" match
         // too.

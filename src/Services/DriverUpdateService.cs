@@ -286,7 +286,7 @@ public static class DriverUpdateService
                 Title = title,
                 DriverClass = Safe(() => (string)u.DriverClass, ""),
                 Manufacturer = Safe(() => (string)u.DriverManufacturer, ""),
-                Version = Safe(() => (string)u.DriverVersion, ""),
+                Version = CatalogService.ParseVersionFromTitle(title)?.ToString() ?? "",
                 Date = Safe(() => ((DateTime)u.DriverVerDate).ToString("yyyy-MM-dd"), ""),
                 Size = DriverUpdateService.FormatSize(Safe(() => Convert.ToInt64(u.MaxDownloadSize), 0L)),
                 SearchKey = CatalogService.SearchKey(Safe(() => (string)u.DriverHardwareID, "")) ?? "",

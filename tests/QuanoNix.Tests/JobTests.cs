@@ -273,6 +273,19 @@ public class NetworkAndUpdateTests
     [InlineData(@"{5d624f94-8850-40c3-a3fa-a4fd2080baf3}\vwifimp;ACPI\INT33A0", @"ACPI\INT33A0")]
     [InlineData(@"ACPI\PNP0C0A", null)]
     public void DriverCatalog_SearchKey(string hardwareId, string? key) => Assert.Equal(key, CatalogService.SearchKey(hardwareId));
+
+    [Fact]
+    public void Drivers_WindowsUpdateOfferTakesItsVersionFromItsTitle()
+    {
+        const string title = "Intel Corporation - Display - 31.0.101.5000";
+        var installed = new[] { new InstalledDriver("Intel UHD", "30.0.100.9000", "2023-01-01", "Intel", "Display", @"PCI\VEN_8086&DEV_A0F0&SUBSYS_1") };
+        // The Windows Update scan fills Version this way, as its driver object names no version.
+        var offer = new DriverUpdateItem { Title = title, Version = CatalogService.ParseVersionFromTitle(title)?.ToString() ?? "", Date = "2024-05-01", SearchKey = @"PCI\VEN_8086&DEV_A0F0" };
+
+        var kept = Assert.Single(DriverUpdateService.Combine(installed, new[] { offer }, new Dictionary<string, CatalogCandidate>()));
+
+        Assert.Equal(("Windows Update", "31.0.101.5000", "Intel UHD"), (kept.Source, kept.Version, kept.Device));
+    }
 }
 
 public class SelfUpdateTests : TempTree
