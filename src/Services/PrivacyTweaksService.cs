@@ -23,9 +23,9 @@ public sealed record PrivacyTweak(
     Action<bool>? Apply = null)
 {
     /// <summary>
-    /// An empty Values list gives false.
+    /// An empty Values list gives false. Policy keys need admin under HKCU too.
     /// </summary>
-    public bool NeedsAdmin => Values.Any(v => v.Machine);
+    public bool NeedsAdmin => Values.Any(v => v.Machine || v.Key.Contains(@"\Policies\", StringComparison.OrdinalIgnoreCase));
 }
 
 /// <summary>

@@ -129,6 +129,15 @@ public class SettingsPagesTests
     }
 
     [Fact]
+    public void PrivacyTweaks_PolicyValuesNeedAdminEvenUnderTheUser()
+    {
+        var needsAdmin = PrivacyTweaksService.Tweaks.ToDictionary(t => t.Title, t => t.NeedsAdmin);
+        Assert.True(needsAdmin["Stop web results in Start search"]);
+        Assert.True(needsAdmin["Turn off Copilot"]);
+        Assert.False(needsAdmin["Turn off the advertising ID"]);
+    }
+
+    [Fact]
     public void StartSnapshot_SaveThenLoad_KeepsEveryKind()
     {
         StartLookService.Save(new StartSnapshot
