@@ -1,6 +1,6 @@
 /*
  * Finds shortcuts (.lnk) on the desktops, in the Start menus and in Quick Launch whose target is
- * gone. The target is read from the shortcut's LinkInfo block (the Shell Link file format), so
+ * gone, and the empty folders there. The target is read from the shortcut's LinkInfo block (the Shell Link file format), so
  * no shell object is needed. A target on a drive that is not present (a USB stick, a network
  * share) is not judged, because it may come back.
  */
@@ -39,6 +39,12 @@ public static class BrokenItemsService
                 var root = Path.GetPathRoot(target);
                 if (string.IsNullOrEmpty(root) || !Directory.Exists(root) || File.Exists(target) || Directory.Exists(target)) continue;
                 found.Add(new BrokenItem { Kind = "Shortcut", FullPath = file, Scope = scope, Target = target, Detail = "Points at a file that is gone" });
+            }
+            foreach (var dir in Directory.EnumerateDirectories(folder, "*", options))
+            {
+                ct.ThrowIfCancellationRequested();
+                if (!Directory.EnumerateFileSystemEntries(dir).Any())
+                    found.Add(new BrokenItem { Kind = "Empty folder", FullPath = dir, Scope = scope, Target = dir, Detail = "Holds nothing" });
             }
         }
         return found;

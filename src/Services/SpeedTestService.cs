@@ -14,7 +14,7 @@ public sealed record SpeedSample(double Mbps, string Phase);
 public sealed class SpeedTestService
 {
     public const string DefaultServer = "https://speed.cloudflare.com";
-    private const long DownloadBytes = 200_000_000;
+    private const long DownloadBytes = 90_000_000; // the default server refuses 100 MB or more
     private const int UploadChunk = 2_000_000;
     private static readonly TimeSpan PhaseLength = TimeSpan.FromSeconds(8);
 

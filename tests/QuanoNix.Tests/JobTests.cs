@@ -56,18 +56,19 @@ public class DiskToolTests : TempTree
     }
 
     [Fact]
-    public void BrokenItems_FlagsShortcutsWhoseTargetIsGone()
+    public void BrokenItems_FlagsShortcutsWhoseTargetIsGoneAndEmptyFolders()
     {
         var target = FileOf("app/app.exe", "exe");
         Lnk("Menu/works.lnk", target);
         var broken = Lnk("Menu/Sub/broken.lnk", Path.Combine(Root, "gone", "app.exe"));
         File.WriteAllText(Path.Combine(Root, "Menu", "junk.lnk"), "not a shortcut");
+        var empty = Folder("Menu", "Old app");
 
         var found = BrokenItemsService.Scan(new[] { (Path.Combine(Root, "Menu"), "Start menu") }, null, CancellationToken.None);
 
-        var item = Assert.Single(found);
-        Assert.Equal(broken, item.FullPath);
-        Assert.Equal(Path.Combine(Root, "gone", "app.exe"), item.Target);
+        Assert.Equal(2, found.Count);
+        Assert.Equal((broken, Path.Combine(Root, "gone", "app.exe")), (found[0].FullPath, found[0].Target));
+        Assert.Equal(("Empty folder", empty), (found[1].Kind, found[1].FullPath));
     }
 
     /// <summary>A minimal shell link: header, then a LinkInfo block holding a local base path.</summary>
@@ -232,6 +233,7 @@ public class NetworkAndUpdateTests
                         else
                         {
                             var bytes = long.Parse(context.Request.QueryString["bytes"]!);
+                            if (bytes >= 100_000_000) { context.Response.StatusCode = 403; bytes = 0; } // as the default server does
                             var chunk = new byte[1 << 20];
                             context.Response.ContentLength64 = bytes;
                             for (long sent = 0; sent < bytes; sent += chunk.Length)
