@@ -484,9 +484,10 @@ namespace QuanoNix.Services
             // Inventing switches for an unknown installer can do far more harm than a dialog would.
             var file = ExecutableName(command);
             string? extra = null;
-            if (file.Contains("unins", StringComparison.OrdinalIgnoreCase)) extra = " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
-            else if (file.Contains("uninst", StringComparison.OrdinalIgnoreCase)
-                     || string.Equals(file, "uninstall.exe", StringComparison.OrdinalIgnoreCase)) extra = " /S";
+            // NSIS names ("uninst.exe", "uninstall.exe") are checked before Inno's shorter "unins".
+            if (file.Contains("uninst", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(file, "uninstall.exe", StringComparison.OrdinalIgnoreCase)) extra = " /S";
+            else if (file.Contains("unins", StringComparison.OrdinalIgnoreCase)) extra = " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
             else return program;
 
             // A copy is returned so the scanned entry keeps its original commands. Only

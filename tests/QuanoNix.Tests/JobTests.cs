@@ -112,6 +112,41 @@ public class UninstallerTests : TempTree
     }
 }
 
+public class PcSetupTests
+{
+    [Theory]
+    [InlineData("setup-catalog.json", "\"Mozilla.Firefox\"")]
+    [InlineData("setup-rules.json", "\"Microsoft.WindowsStore*\"")]
+    public void DataFiles_ShipInsideTheApp(string file, string entry)
+    {
+        // PcSetupService reads both by their ending, as the scan itself needs Windows.
+        var assembly = typeof(PcSetupService).Assembly;
+        var name = Assert.Single(assembly.GetManifestResourceNames(), n => n.EndsWith(file));
+        using var json = System.Text.Json.JsonDocument.Parse(assembly.GetManifestResourceStream(name)!);
+        Assert.Contains(entry, json.RootElement.GetRawText());
+    }
+
+    [Fact]
+    public async Task Remove_GivesAnNsisUninstallerItsSilentSwitch()
+    {
+        var folder = Directory.CreateTempSubdirectory("app").FullName;
+        try
+        {
+            var args = Path.Combine(folder, "args.txt");
+            var exe = Path.Combine(folder, "uninst.exe");
+            File.WriteAllText(exe, $"#!/bin/sh\necho \"$@\" > '{args}'\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var app = new SetupApp { Kind = SetupAppKind.Desktop, Name = "App", Program = new InstalledProgram { Name = "App", UninstallString = "\"" + exe + "\"" } };
+
+            var outcome = await PcSetupService.RemoveAsync(app, null, CancellationToken.None);
+
+            Assert.True(outcome.Ok, outcome.Message);
+            Assert.Equal("/S", File.ReadAllText(args).Trim());
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+}
+
 [Collection("DataDir")]
 public class SettingsPagesTests
 {
