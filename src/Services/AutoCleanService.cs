@@ -44,7 +44,7 @@ public static class AutoCleanService
             // The scan's roots map is copied into a new case-insensitive dictionary, so the
             // cleaner compares path keys ignoring case and does not receive the report's own map.
             var result = new Cleaner().Clean(report.Items, s.DeleteToRecycleBin, null, CancellationToken.None,
-                new Dictionary<string, int>(report.Roots, StringComparer.OrdinalIgnoreCase));
+                new Dictionary<string, int>(report.Roots, StringComparer.OrdinalIgnoreCase), s.Exclusions);
 
             s.LastFreedBytes = result.FreedBytes;
             s.LastDeletedCount = result.Deleted;
@@ -80,14 +80,15 @@ public static class AutoCleanService
 
     public static Task<(bool ok, string error)> ScheduleAsync(string schedule, string time)
     {
-        // schedule: "DAILY" | "WEEKLY" | "MONTHLY"; time: "HH:mm"
+        // schedule: the Automation page's Tag, "daily" | "weekdays" | "weekly"; time: "HH:mm"
         var start = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T" + time + ":00";
-        // Any schedule other than DAILY or MONTHLY becomes weekly on Sunday; MONTHLY runs on day 1
-        // of all twelve months.
+        // "weekdays" runs Monday to Friday; "monthly" runs on day 1 of all twelve months; anything
+        // else, "weekly" included, runs weekly on Sunday.
         var recurrence = schedule switch
         {
-            "DAILY" => "<ScheduleByDay><DaysInterval>1</DaysInterval></ScheduleByDay>",
-            "MONTHLY" => "<ScheduleByMonth><DaysOfMonth><Day>1</Day></DaysOfMonth>" +
+            "daily" => "<ScheduleByDay><DaysInterval>1</DaysInterval></ScheduleByDay>",
+            "weekdays" => "<ScheduleByWeek><WeeksInterval>1</WeeksInterval><DaysOfWeek><Monday/><Tuesday/><Wednesday/><Thursday/><Friday/></DaysOfWeek></ScheduleByWeek>",
+            "monthly" => "<ScheduleByMonth><DaysOfMonth><Day>1</Day></DaysOfMonth>" +
                          "<Months><January/><February/><March/><April/><May/><June/><July/><August/><September/><October/><November/><December/></Months></ScheduleByMonth>",
             _ => "<ScheduleByWeek><WeeksInterval>1</WeeksInterval><DaysOfWeek><Sunday/></DaysOfWeek></ScheduleByWeek>",
         };

@@ -1,6 +1,7 @@
 /*
  * Deletes scanned items, or moves them to the Recycle Bin, counting freed, in-use and failed
- * files, then removes folders left empty under the scanned roots (never a root itself).
+ * files, then removes folders left empty under the scanned roots (never a root itself, nor a
+ * folder under an exclusion).
  */
 using System.Runtime.InteropServices;
 using QuanoNix.Models;
@@ -12,9 +13,10 @@ public sealed class Cleaner
     private const int ErrorSharingViolation = 32, ErrorLockViolation = 33;
 
     public CleanResult Clean(IEnumerable<ScanItem> items, bool toRecycleBin, IProgress<string>? progress,
-        CancellationToken ct, IDictionary<string, int>? roots = null)
+        CancellationToken ct, IDictionary<string, int>? roots = null, IList<string>? exclusions = null)
     {
         var result = new CleanResult();
+        var excluded = (exclusions ?? []).Select(PathUtil.Expand).Where(e => e.Length > 0).ToList();
         foreach (var item in items)
         {
             ct.ThrowIfCancellationRequested();
@@ -54,7 +56,7 @@ public sealed class Cleaner
 
         foreach (var root in roots?.Keys ?? Enumerable.Empty<string>())
             if (root != Scanner.RecycleBinPath && Directory.Exists(root))
-                result.FoldersRemoved += RemoveEmptyFolders(root, ct);
+                result.FoldersRemoved += RemoveEmptyFolders(root, excluded, ct);
         return result;
     }
 
@@ -69,7 +71,7 @@ public sealed class Cleaner
         return bytes;
     }
 
-    private static int RemoveEmptyFolders(string folder, CancellationToken ct)
+    private static int RemoveEmptyFolders(string folder, List<string> excluded, CancellationToken ct)
     {
         int removed = 0;
         try
@@ -77,8 +79,9 @@ public sealed class Cleaner
             foreach (var sub in Directory.EnumerateDirectories(folder))
             {
                 ct.ThrowIfCancellationRequested();
-                if (new FileInfo(sub).Attributes.HasFlag(FileAttributes.ReparsePoint)) continue;
-                removed += RemoveEmptyFolders(sub, ct);
+                if (new FileInfo(sub).Attributes.HasFlag(FileAttributes.ReparsePoint)
+                    || excluded.Any(e => PathUtil.IsUnder(sub, e))) continue;
+                removed += RemoveEmptyFolders(sub, excluded, ct);
                 if (!Directory.EnumerateFileSystemEntries(sub).Any())
                 {
                     Directory.Delete(sub);

@@ -1,6 +1,7 @@
 /*
- * The 1-click scan: one pass over junk files (the Junk Cleaner's enabled rules), the registry,
- * drivers and the system drive. Each part reports progress under its OneClickStep, and a part that
+ * The 1-click scan: one pass over junk files (every switched-on rule, advanced ones included; with
+ * none switched on the part is skipped and Junk stays null), the registry, drivers and the system
+ * drive. Each part reports progress under its OneClickStep, and a part that
  * fails records its error and lets the others run. The fix helpers reuse each part's own service.
  */
 using System.Management;
@@ -51,7 +52,7 @@ public sealed class OneClickScanService
     public OneClickScanService(IEnumerable<CleanRule> rules, AppSettings settings)
     {
         _settings = settings;
-        _rules = settings.EnabledRules(rules);
+        _rules = rules.Where(settings.RuleOn).ToList();
     }
 
     public async Task<OneClickScanResult> ScanAsync(IProgress<OneClickProgress>? progress, CancellationToken ct)
@@ -59,7 +60,7 @@ public sealed class OneClickScanService
         var result = new OneClickScanResult { JunkRuleCount = _rules.Count };
         void Report(OneClickStep step, string message) => progress?.Report(new OneClickProgress(step, message));
 
-        await Part(() => Task.Run(() =>
+        if (_rules.Count > 0) await Part(() => Task.Run(() =>
         {
             result.Junk = new Scanner().Scan(_rules, _settings.Exclusions, new SyncProgress(m => Report(OneClickStep.Junk, m)), ct);
         }, ct), e => result.JunkError = e);
@@ -146,7 +147,7 @@ public sealed class OneClickScanService
         var settings = App.Settings.Current;
         int done = 0, total = report.TotalFiles;
         var result = new Cleaner().Clean(report.Items, settings.DeleteToRecycleBin,
-            new SyncProgress(_ => progress.Report((++done, total))), ct, report.Roots);
+            new SyncProgress(_ => progress.Report((++done, total))), ct, report.Roots, settings.Exclusions);
         settings.LastFreedBytes = result.FreedBytes;
         settings.LastDeletedCount = result.Deleted;
         settings.LastCleanUtc = DateTime.UtcNow;

@@ -1,7 +1,7 @@
 /*
  * The junk cleaner page. The rules of App.Rules are listed by group as checkboxes whose state is
- * kept in AppSettings.RuleEnabled. Scan runs the Scanner over the ticked rules on a worker thread
- * and shows what it found per rule; Clean hands the scan's items to the Cleaner, after asking when
+ * kept in AppSettings.RuleEnabled; advanced ones only while ShowAdvanced is ticked. Scan runs the
+ * Scanner over the ticked rules on a worker thread and shows what it found per rule; Clean hands the scan's items to the Cleaner, after asking when
  * ConfirmBeforeClean is set, and records the totals in the settings.
  */
 using System.Windows;
@@ -21,6 +21,23 @@ public partial class CleanView : UserControl
     public CleanView()
     {
         InitializeComponent();
+        AdvancedCheck.IsChecked = App.Settings.Current.ShowAdvanced;
+        ListRules();
+        Unloaded += (_, _) => _cts?.Cancel();
+    }
+
+    /// <summary>Saves the advanced-areas choice and lists the areas again.</summary>
+    private void Advanced_Click(object sender, RoutedEventArgs e)
+    {
+        App.Settings.Current.ShowAdvanced = AdvancedCheck.IsChecked == true;
+        App.Settings.Save();
+        ListRules();
+    }
+
+    private void ListRules()
+    {
+        RulePanel.Children.Clear();
+        _boxes.Clear();
         var settings = App.Settings.Current;
         foreach (var group in App.Rules.Rules.Where(r => !r.Advanced || settings.ShowAdvanced).GroupBy(r => r.Group))
         {
@@ -39,7 +56,6 @@ public partial class CleanView : UserControl
                 RulePanel.Children.Add(box);
             }
         }
-        Unloaded += (_, _) => _cts?.Cancel();
     }
 
     /// <summary>Starts a scan as if Scan had been pressed.</summary>
@@ -98,7 +114,7 @@ public partial class CleanView : UserControl
         try
         {
             var result = await Task.Run(() => new Cleaner().Clean(report.Items, settings.DeleteToRecycleBin, progress, token,
-                new Dictionary<string, int>(report.Roots, StringComparer.OrdinalIgnoreCase)), token);
+                new Dictionary<string, int>(report.Roots, StringComparer.OrdinalIgnoreCase), settings.Exclusions), token);
             settings.LastFreedBytes = result.FreedBytes + result.RecycledBytes;
             settings.LastDeletedCount = result.Deleted + result.Recycled;
             settings.LastCleanUtc = DateTime.UtcNow;

@@ -1044,7 +1044,7 @@ public partial class SetupView : UserControl
             return (null, "No junk files were found.");
         }
 
-        var result = new Cleaner().Clean(scan.Items, settings.DeleteToRecycleBin, null, ct, scan.Roots);
+        var result = new Cleaner().Clean(scan.Items, settings.DeleteToRecycleBin, null, ct, scan.Roots, settings.Exclusions);
         var words = $"{PathUtil.FormatSize(result.FreedBytes)} freed from {result.Deleted:N0} file(s)";
         // Files that were open and files that could not be deleted are added to the message only
         // when their counts are above zero.

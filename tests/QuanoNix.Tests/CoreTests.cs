@@ -46,22 +46,24 @@ public class CleaningTests : IDisposable
         var old = Make(Path.Combine("cache", "sub", "old.tmp"));
         var fresh = Make(Path.Combine("cache", "fresh.tmp"), 0);
         var kept = Make(Path.Combine("cache", "keep", "x.tmp"));
+        var excludedEmpty = Directory.CreateDirectory(Path.Combine(_root, "cache", "mine", "empty")).FullName;
+        var exclusions = new List<string> { Path.Combine(_root, "cache", "keep"), Path.Combine(_root, "cache", "mine") };
         var rule = new CleanRule
         {
             Id = "t", Name = "Test", MinAgeDays = 2,
             Targets = { new CleanTarget { Path = Path.Combine(_root, "cache"), Recurse = true } },
         };
 
-        var scan = new Scanner().Scan(new[] { rule }, new List<string> { Path.Combine(_root, "cache", "keep") }, null, CancellationToken.None);
+        var scan = new Scanner().Scan(new[] { rule }, exclusions, null, CancellationToken.None);
         Assert.Equal(new[] { old }, scan.Items.Select(i => i.FullPath));
         Assert.Equal(5, scan.TotalBytes);
 
-        var result = new Cleaner().Clean(scan.Items, false, null, CancellationToken.None, scan.Roots);
+        var result = new Cleaner().Clean(scan.Items, false, null, CancellationToken.None, scan.Roots, exclusions);
         Assert.Equal(1, result.Deleted);
         Assert.Equal(5, result.FreedBytes);
         Assert.False(File.Exists(old));
         Assert.False(Directory.Exists(Path.GetDirectoryName(old)));
-        Assert.True(File.Exists(fresh) && File.Exists(kept));
+        Assert.True(File.Exists(fresh) && File.Exists(kept) && Directory.Exists(excludedEmpty));
         Assert.True(Directory.Exists(Path.Combine(_root, "cache")));
     }
 }

@@ -221,12 +221,12 @@ public class SettingsPagesTests
 public class OneClickTests : TempTree
 {
     [Fact]
-    public async Task Scan_FindsJunkAndRecordsPartsThatFail()
+    public async Task Scan_FindsJunkInEverySwitchedOnAreaAndRecordsPartsThatFail()
     {
         FileOf("cache/a.tmp", "junk!");
         var rules = new[]
         {
-            new CleanRule { Id = "on", Name = "Cache", Targets = { new CleanTarget { Path = Path.Combine(Root, "cache") } } },
+            new CleanRule { Id = "on", Name = "Cache", Advanced = true, Targets = { new CleanTarget { Path = Path.Combine(Root, "cache") } } },
             new CleanRule { Id = "off", Name = "Off", Targets = { new CleanTarget { Path = Root, Recurse = true } } },
         };
         var settings = new AppSettings { RuleEnabled = { ["off"] = false } };
@@ -237,6 +237,9 @@ public class OneClickTests : TempTree
         Assert.Equal("", result.JunkError);
         Assert.NotEqual("", result.DriversError);
         Assert.False(result.DriveAnalyzed);
+
+        settings.RuleEnabled["on"] = false;
+        Assert.Null((await new OneClickScanService(rules, settings).ScanAsync(null, CancellationToken.None)).Junk);
     }
 }
 
