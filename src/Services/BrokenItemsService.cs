@@ -1,8 +1,8 @@
 /*
  * Finds shortcuts (.lnk) on the desktops, in the Start menus and in Quick Launch whose target is
- * gone, and the empty folders there. The target is read from the shortcut's LinkInfo block (the Shell Link file format), so
- * no shell object is needed. A target on a drive that is not present (a USB stick, a network
- * share) is not judged, because it may come back.
+ * gone, and the empty folders there. The target is read from the shortcut's LinkInfo block (the
+ * Shell Link file format), so no shell object is needed. A target on a drive that is not present
+ * (a USB stick, a network share) is not judged, because it may come back.
  */
 using System.Text;
 

@@ -485,8 +485,7 @@ namespace QuanoNix.Services
             var file = ExecutableName(command);
             string? extra = null;
             // NSIS names ("uninst.exe", "uninstall.exe") are checked before Inno's shorter "unins".
-            if (file.Contains("uninst", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(file, "uninstall.exe", StringComparison.OrdinalIgnoreCase)) extra = " /S";
+            if (file.Contains("uninst", StringComparison.OrdinalIgnoreCase)) extra = " /S";
             else if (file.Contains("unins", StringComparison.OrdinalIgnoreCase)) extra = " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
             else return program;
 

@@ -1,8 +1,9 @@
 /*
  * The junk cleaner page. The rules of App.Rules are listed by group as checkboxes whose state is
  * kept in AppSettings.RuleEnabled; advanced ones only while ShowAdvanced is ticked. Scan runs the
- * Scanner over the ticked rules on a worker thread and shows what it found per rule; Clean hands the scan's items to the Cleaner, after asking when
- * ConfirmBeforeClean is set, and records the totals in the settings.
+ * Scanner over the ticked rules on a worker thread and shows what it found per rule; Clean hands
+ * the scan's items to the Cleaner, after asking when ConfirmBeforeClean is set, and records the
+ * totals in the settings.
  */
 using System.Windows;
 using System.Windows.Controls;
