@@ -540,11 +540,11 @@ public static class CatalogService
     }
 
     /// <summary>
-    /// Uses the current culture's date formats; failure returns MinValue, which sorts below every
-    /// real date.
+    /// Reads the catalog's US month-first dates whatever the machine's culture; failure returns
+    /// MinValue, which sorts below every real date.
     /// </summary>
     private static DateTime ParseDate(string? text) =>
-        DateTime.TryParse(text, out var d) ? d : DateTime.MinValue;
+        DateTime.TryParse(text, System.Globalization.CultureInfo.GetCultureInfo("en-US"), System.Globalization.DateTimeStyles.None, out var d) ? d : DateTime.MinValue;
 
     /// <summary>
     /// e.g. "x.dl.delivery.mp.microsoft.com" passes by suffix, but "dl.delivery.mp.microsoft.com"

@@ -39,8 +39,9 @@ public static class DiskAnalyzerService
             try
             {
                 // An entry that is now neither an existing directory nor an existing file, such as
-                // one deleted since the listing, matches neither branch and is left out.
-                if (Directory.Exists(child))
+                // one deleted since the listing, matches neither branch and is left out. So is a
+                // junction or directory symlink, which GetDirectorySize would otherwise follow.
+                if (Directory.Exists(child) && (File.GetAttributes(child) & FileAttributes.ReparsePoint) == 0)
                 {
                     progress?.Report($"Measuring {Path.GetFileName(child)}…");
                     long size = GetDirectorySize(child, ct);
@@ -51,7 +52,7 @@ public static class DiskAnalyzerService
                     rows.Add(new DirEntry { Path = child, Name = Path.GetFileName(child), IsDirectory = false, Size = new FileInfo(child).Length });
                 }
             }
-            catch { /* unmeasurable entry — leave it out rather than guess */ }
+            catch (Exception ex) when (ex is not OperationCanceledException) { /* unmeasurable entry — leave it out rather than guess */ }
         }
 
         // Percentages are shares of the measured rows only. Example: sizes 300 and 100 give a

@@ -59,7 +59,7 @@ public static class PcSpecsService
     private static IEnumerable<(string, string)> ComputerRows()
     {
         // May be null; Reg then reports Unknown for every BIOS-backed row instead of throwing.
-        RegistryKey? bios = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
+        using RegistryKey? bios = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
         yield return ("Name", Environment.MachineName);
         yield return ("Manufacturer", Reg(bios, "SystemManufacturer"));
         yield return ("Model", Reg(bios, "SystemProductName"));
@@ -72,7 +72,7 @@ public static class PcSpecsService
 
     private static IEnumerable<(string, string)> OsRows()
     {
-        RegistryKey? cv = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+        using RegistryKey? cv = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
 
         // Windows 11 keeps the "Windows 10" product name, so correct it
         // from the build number.
@@ -101,7 +101,7 @@ public static class PcSpecsService
     private static IEnumerable<(string, string)> CpuRows()
     {
         // Reads only the first processor's key; the logical count comes from Environment instead.
-        RegistryKey? cpu = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
+        using RegistryKey? cpu = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
         yield return ("Name", Reg(cpu, "ProcessorNameString"));
         // Example: a ~MHz DWORD of 3600 gives "3.60 GHz".
         if (cpu?.GetValue("~MHz") is int mhz)

@@ -168,8 +168,9 @@ public static class StartLookService
     };
 
     /// <summary>
-    /// Exists stays false when the key or value is missing, when the kind is unsupported or when
-    /// any exception occurs. Restore then treats such an entry as absent and deletes the value.
+    /// Exists stays false when the key or value is missing, and Restore then deletes the value. A
+    /// value of an unsupported kind, or one whose read throws, is kept as present with no payload
+    /// kind, so Restore reports it and leaves it alone.
     /// </summary>
     private static StartRegValue Read(string hive, string key, string name)
     {
@@ -214,14 +215,14 @@ public static class StartLookService
                         entry.Multi = raw as string[];
                         break;
                     default:
-                        entry.Exists = false; // unsupported kind: treat as not captured
-                        break;
+                        break; // unsupported kind: Restore reports it instead of deleting it
                 }
             }
         }
         catch
         {
-            entry.Exists = false;
+            entry.Exists = true;
+            entry.Kind = null;
         }
         return entry;
     }

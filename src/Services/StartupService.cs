@@ -596,22 +596,23 @@ public sealed class StartupService
 
     /// <summary>
     /// A missing, unreadable or malformed file, or a JSON null, yields an empty list rather than an
-    /// error.
+    /// error. With strict set, an unreadable or malformed file throws instead, so the caller does not
+    /// save an empty list over copies it could not read.
     /// </summary>
-    private static List<Backup> LoadBackups()
+    private static List<Backup> LoadBackups(bool strict = false)
     {
         try
         {
             if (File.Exists(AppPaths.DisabledStartupFile))
                 return JsonSerializer.Deserialize<List<Backup>>(File.ReadAllText(AppPaths.DisabledStartupFile), Json) ?? new();
         }
-        catch { }
+        catch when (!strict) { }
         return new();
     }
 
     private static void AddBackup(Backup backup)
     {
-        var list = LoadBackups();
+        var list = LoadBackups(strict: true);
         // Replaces any earlier copy with the same kind and exact target, so disabling the same
         // value twice keeps one record.
         list.RemoveAll(b => b.Kind == backup.Kind && b.Target == backup.Target);

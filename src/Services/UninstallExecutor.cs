@@ -132,8 +132,8 @@ public sealed class UninstallExecutor
             }
         }
 
-        // Remove folders that are now empty.
-        foreach (var item in items.Where(i => i.Kind == LeftoverKind.File))
+        // Remove folders that are now empty, climbing only from ticked items.
+        foreach (var item in items.Where(i => i.Kind == LeftoverKind.File && i.IsSelected))
             PruneEmptyParents(item.Target);
 
         // Written last so the summary counters reflect every action above.
@@ -351,6 +351,8 @@ public sealed class UninstallExecutor
         // Sanitize turns the key path into a file name; for example, HKCU\Software\Example becomes
         // HKCU_Software_Example.reg, because backslashes are invalid in file names.
         var file = Path.Combine(backupFolder, Sanitize(fullPath) + ".reg");
+        // Two keys whose names sanitize alike each keep their own export.
+        if (File.Exists(file)) file = Path.Combine(backupFolder, Sanitize(fullPath) + "-" + backedUp.Count + ".reg");
         // With /y, reg export overwrites an existing file of the same name without prompting.
         RunTool("reg.exe", "export", fullPath, file, "/y");
     }

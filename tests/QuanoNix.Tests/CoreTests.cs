@@ -79,11 +79,15 @@ public class DiskAnalyzerTests
             Directory.CreateDirectory(Path.Combine(root, "big"));
             File.WriteAllBytes(Path.Combine(root, "big", "a.bin"), new byte[300]);
             File.WriteAllBytes(Path.Combine(root, "small.bin"), new byte[100]);
+            var outside = Directory.CreateTempSubdirectory("qnx").FullName;
+            File.WriteAllBytes(Path.Combine(outside, "elsewhere.bin"), new byte[1000]);
+            Directory.CreateSymbolicLink(Path.Combine(root, "link"), outside);
 
             var rows = DiskAnalyzerService.Analyze(root, CancellationToken.None, null);
             Assert.Equal(new[] { "big", "small.bin" }, rows.Select(r => r.Name));
             Assert.Equal(new[] { 75.0, 25.0 }, rows.Select(r => r.Percent));
             Assert.True(rows[0].IsDirectory);
+            Directory.Delete(outside, true);
         }
         finally { Directory.Delete(root, true); }
     }

@@ -110,6 +110,24 @@ public class UninstallerTests : TempTree
         Assert.False(LeftoverScanner.IsSafeTarget(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)));
         Assert.False(LeftoverScanner.IsSafeTarget(Path.GetPathRoot(Root)!));
     }
+
+    [Fact]
+    public void Remove_DeletesTickedLeftoversAndKeepsUntickedEmptyFolders()
+    {
+        var ticked = Path.GetDirectoryName(FileOf("Data/Widget/cache.bin", "12345"))!;
+        var unticked = Folder("Data", "Widget Logs");
+        var items = new[]
+        {
+            new LeftoverItem { Kind = LeftoverKind.File, Category = "App data", Target = ticked, SizeBytes = 5 },
+            new LeftoverItem { Kind = LeftoverKind.File, Category = "App data", Target = unticked, IsSelected = false },
+        };
+
+        var result = new UninstallExecutor().RemoveAll(new InstalledProgram { Name = "Widget" }, items, false, Array.Empty<int>(), null, CancellationToken.None);
+        Directory.Delete(result.TraceFolder, true);
+
+        Assert.False(Directory.Exists(ticked));
+        Assert.True(Directory.Exists(unticked));
+    }
 }
 
 public class PcSetupTests
