@@ -79,12 +79,13 @@ public partial class DiskAnalyzerView : UserControl
         EntryList.ItemsSource = null;
         StatusText.Text = "Measuring…";
 
+        var token = System.Threading.CancellationToken.None;
         try
         {
             // Cancels any earlier measurement before a new token is made for this one.
             _cts?.Cancel();
             _cts = new System.Threading.CancellationTokenSource();
-            var token = _cts.Token;
+            token = _cts.Token;
             // Progress created here captures the UI synchronization context, so the service's
             // reports update StatusText on the UI thread.
             var progress = new Progress<string>(t => StatusText.Text = t);
@@ -104,7 +105,8 @@ public partial class DiskAnalyzerView : UserControl
         }
         catch (OperationCanceledException)
         {
-            StatusText.Text = "Cancelled.";
+            // Only a newer analysis cancels this one, and that one owns the status line and the
+            // button.
         }
         catch (Exception ex)
         {
@@ -112,7 +114,7 @@ public partial class DiskAnalyzerView : UserControl
         }
         finally
         {
-            AnalyzeBtn.IsEnabled = true;
+            if (!token.IsCancellationRequested) AnalyzeBtn.IsEnabled = true;
         }
     }
 

@@ -103,6 +103,7 @@ public partial class DriverUpdatesView : UserControl
         Headline.Text = "Scanning...";
         EmptyText.Text = "Checking every device against Windows Update and the Microsoft Update Catalog...";
 
+        var finished = false;
         await RunBusy(async () =>
         {
             DriverLog.Start("Driver scan");
@@ -124,7 +125,14 @@ public partial class DriverUpdatesView : UserControl
 
             ShowHeadline(result.Complete);
             StatusText.Text = "Scan finished. " + source;
+            finished = true;
         });
+        // RunBusy has shown the error; the headline must not keep saying a scan is running.
+        if (!finished)
+        {
+            Headline.Text = "The scan stopped with an error";
+            EmptyText.Text = "The scan did not finish. See details, then scan again.";
+        }
     }
 
     /// <summary>

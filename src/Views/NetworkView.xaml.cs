@@ -175,9 +175,10 @@ public partial class NetworkView : UserControl
         }
 
         // Needle (rotates about the hub)
-        _needle = new RotateTransform(AngleFor(0), CenterX, CenterY);
-        // The needle is drawn pointing straight up from the hub and turned by _needle, whose
-        // centre is the hub, so later updates only change the transform's angle.
+        _needle = new RotateTransform(90 - AngleFor(0), CenterX, CenterY);
+        // The needle is drawn pointing straight up (90 degrees) from the hub and turned by _needle,
+        // whose centre is the hub, so later updates only change the transform's angle. WPF turns
+        // clockwise while the scale's angles run counterclockwise, hence 90 minus the angle.
         var needleLine = new Line
         {
             X1 = CenterX, Y1 = CenterY, X2 = CenterX, Y2 = CenterY - (Radius - 52),
@@ -220,7 +221,7 @@ public partial class NetworkView : UserControl
         _gaugeValue!.Text = mbps <= 0 ? "0" : mbps < 10 ? mbps.ToString("0.0") : Math.Round(mbps).ToString("0");
         _gaugeUnit!.Text = "Mbps";
 
-        var target = AngleFor(frac);
+        var target = 90 - AngleFor(frac);
         // Only a target is given, so each animation starts from the needle's current angle and a
         // new reading arriving mid-animation carries on from there.
         var animation = new DoubleAnimation(target, TimeSpan.FromMilliseconds(320)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };

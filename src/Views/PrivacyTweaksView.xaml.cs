@@ -119,6 +119,7 @@ namespace QuanoNix.Views
             {
                 // A failed Set also rolls the tick back, so the box keeps matching the state IsOn
                 // would report.
+                StatusLine.Text = tweak.Title + ": could not be changed. " + detail;
                 _loading = true;
                 check.IsChecked = !on;
                 _loading = false;

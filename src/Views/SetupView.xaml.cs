@@ -842,6 +842,7 @@ public partial class SetupView : UserControl
         AppendLog($"New PC Setup started: {remove.Count:N0} app(s) to remove, {services.Count:N0} service(s) to turn off, {install.Count:N0} to install.");
 
         var report = new SetupReport { StartedUtc = DateTime.UtcNow };
+        var finished = false;
 
         try
         {
@@ -988,6 +989,11 @@ public partial class SetupView : UserControl
                     report.JunkFilesRemoved = freed.Deleted;
                 }
             }
+
+            // A Stop that ended a loop early is reported by the catch below, like one that
+            // interrupted a step.
+            ct.ThrowIfCancellationRequested();
+            finished = true;
         }
         catch (OperationCanceledException)
         {
@@ -1013,7 +1019,7 @@ public partial class SetupView : UserControl
             {
             }
 
-            ShowSummary(report);
+            ShowSummary(report, finished);
             _cts?.Dispose();
             _cts = null;
             _running = false;
@@ -1064,9 +1070,10 @@ public partial class SetupView : UserControl
     /// <summary>
     /// Counts results by the Action strings RunAsync writes ("remove", "service", "install"), so
     /// these must stay in step. Removals always lead, and other parts appear only when non-zero;
-    /// for example, 10 removals with 2 failures read "Removed 8 app(s), 2 refused to go".
+    /// for example, 10 removals with 2 failures read "Removed 8 app(s), 2 refused to go". A run
+    /// that was stopped or failed keeps the status line that says so.
     /// </summary>
-    private void ShowSummary(SetupReport report)
+    private void ShowSummary(SetupReport report, bool finished)
     {
         var removed = report.Results.Count(r => r.Action == "remove" && r.Ok);
         var refused = report.Results.Count(r => r.Action == "remove" && !r.Ok);
@@ -1107,6 +1114,11 @@ public partial class SetupView : UserControl
         }
 
         SummaryText.Text = words + ".";
+        if (!finished)
+        {
+            return;
+        }
+
         StatusText.Text = "Finished. Restart the PC so anything that was open during removal is fully cleared.";
         Headline.Text = "This PC is back to a clean baseline";
     }

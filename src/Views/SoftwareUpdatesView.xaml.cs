@@ -119,6 +119,8 @@ public partial class SoftwareUpdatesView : UserControl
         }
         finally
         {
+            // A program whose update was cancelled or threw no longer shows as updating.
+            foreach (var update in selected.Where(u => u.Status == "Updating…")) update.Status = "Stopped";
             SetBusy(false);
             _cts = null;
         }

@@ -516,18 +516,22 @@ namespace QuanoNix.Views
         {
             // Uses the accent choice's option with id "off". If either the choice or that option
             // is missing, this step is skipped.
+            string error = "";
             if (_choiceById.TryGetValue("TaskbarAccent", out DebloatChoice accent))
             {
                 DebloatChoiceOption off = accent.Options.FirstOrDefault(o => o.Id == "off");
-                if (off != null) DebloatService.SetOption(accent, off, out _);
+                if (off != null && !DebloatService.SetOption(accent, off, out string accentError)) error = accentError;
             }
-            // The results of both writes are discarded. RefreshAll below re-reads the machine, so
-            // a write that did not take shows as unchanged on screen.
-            if (_tweakById.TryGetValue("EnableTransparencyEffects", out DebloatTweak transparency))
-                DebloatService.Set(transparency, true, out _);
+            // A failed write is reported below. RefreshAll also re-reads the machine, so a write
+            // that did not take shows as unchanged on screen.
+            if (_tweakById.TryGetValue("EnableTransparencyEffects", out DebloatTweak transparency)
+                && !DebloatService.Set(transparency, true, out string transparencyError))
+                error = transparencyError;
 
             RefreshAll();
-            StatusText.Text = "Tint removed and transparency on. Press Restart Explorer. Windows' own effect is subtle - TranslucentTB makes it fully clear.";
+            StatusText.Text = error.Length > 0
+                ? "Could not change the taskbar: " + error
+                : "Tint removed and transparency on. Press Restart Explorer. Windows' own effect is subtle - TranslucentTB makes it fully clear.";
         }
 
         /// <summary>Start TranslucentTB if it is installed. It makes the taskbar genuinely transparent, which Windows cannot.</summary>
@@ -628,10 +632,10 @@ namespace QuanoNix.Views
                 return;
             }
             // The helper is restarted so it reads the file just written.
-            RestartTranslucent();
+            string restarted = RestartTranslucent() ? " TranslucentTB restarted." : " Restart TranslucentTB to apply it.";
             StatusText.Text = percent >= 100
-                ? "Taskbar set to fully clear. TranslucentTB restarted."
-                : "Taskbar transparency set to " + percent + "%. TranslucentTB restarted.";
+                ? "Taskbar set to fully clear." + restarted
+                : "Taskbar transparency set to " + percent + "%." + restarted;
         }
 
         /// <summary>The accent colour, with the given alpha, as the #RRGGBBAA hex string TranslucentTB uses.</summary>
@@ -733,10 +737,16 @@ namespace QuanoNix.Views
         }
 
         /// <summary>
-        /// Close TranslucentTB and start it again, so the new settings take effect.
+        /// Close TranslucentTB and start it again, so the new settings take effect. Returns false
+        /// when it was not started again.
         /// </summary>
-        private void RestartTranslucent()
+        private bool RestartTranslucent()
         {
+            // When the search finds no executable, as for the Store build, the running helper is
+            // left alone, since it could not be started again.
+            string exe = FindTranslucentTb();
+            if (exe == null) return false;
+
             // Every running process with that name is killed, each gets up to 3 seconds to exit
             // before the next, and failures are ignored.
             Process[] running = Process.GetProcessesByName("TranslucentTB");
@@ -747,12 +757,8 @@ namespace QuanoNix.Views
                 finally { process.Dispose(); }
             }
 
-            string exe = FindTranslucentTb();
-            // When the search finds no executable, the helper is only closed and not started
-            // again.
-            if (exe == null) return;
-            try { Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true }); }
-            catch { }
+            try { Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true }); return true; }
+            catch { return false; }
         }
 
         /// <summary>
