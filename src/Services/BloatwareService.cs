@@ -217,7 +217,6 @@ public static class BloatwareService
 
         // Success is judged by what remains: the result is true only if no package of this family
         // is left for the current user, even when RemovePackageAsync did not throw.
-        bool gone = !pm.FindPackagesForUser("", app.FamilyName).Any();
-        return gone;
+        return !pm.FindPackagesForUser("", app.FamilyName).Any();
     }
 }

@@ -45,8 +45,6 @@ public static class ServiceOptimizerService
             // The title falls back from the WMI display name, to the catalog title, to the raw
             // service name.
             string title = s.DisplayName.Length > 0 ? s.DisplayName : (curated ? CuratedTitles[s.Name] : s.Name);
-            string company = s.Company;
-            bool microsoft = s.IsMicrosoft;
             var deps = dependents.TryGetValue(s.Name, out var d) ? d : new List<string>();
             int count = starts.TryGetValue(s.Name, out int c) ? c : 0;
             // DependentsText lists at most four names, so six dependents A to F show as "6: A, B,
@@ -55,7 +53,7 @@ public static class ServiceOptimizerService
             {
                 Name = s.Name, Title = title, Description = s.Description,
                 SafeWhen = safeWhen ?? "", IsCurated = curated, PathName = s.PathName,
-                Company = company, IsMicrosoft = microsoft,
+                Company = s.Company, IsMicrosoft = s.IsMicrosoft,
                 HasDependents = deps.Count > 0, DependentsCount = deps.Count,
                 DependentsText = deps.Count == 0 ? "None"
                     : $"{deps.Count}: {string.Join(", ", deps.Take(4))}{(deps.Count > 4 ? "..." : "")}",

@@ -56,7 +56,7 @@ public static class TaskSchedulerHelper
             var (folder, name) = Split(path);
             // A missing task or folder makes GetFolder or GetTask throw, which lands in the catch
             // below.
-            dynamic task = ((dynamic)Connect()).GetFolder(folder).GetTask(name);
+            dynamic task = Connect().GetFolder(folder).GetTask(name);
             return task != null;
         }
         catch
@@ -73,7 +73,7 @@ public static class TaskSchedulerHelper
     {
         // Unlike the other methods there is no try here, so COM errors, such as invalid XML, reach
         // the caller.
-        dynamic folder = ((dynamic)Connect()).GetFolder(@"\");
+        dynamic folder = Connect().GetFolder(@"\");
         // RegisterTask(path, xmlText, flags, userId, password, logonType, sddl)
         folder.RegisterTask(name, xml, CreateOrUpdate, null, null, InteractiveToken, null);
     }
@@ -85,7 +85,7 @@ public static class TaskSchedulerHelper
         {
             // The second argument of DeleteTask is reserved and passed as 0.
             var (folder, name) = Split(path);
-            ((dynamic)Connect()).GetFolder(folder).DeleteTask(name, 0);
+            Connect().GetFolder(folder).DeleteTask(name, 0);
             return true;
         }
         catch
@@ -100,7 +100,7 @@ public static class TaskSchedulerHelper
         try
         {
             var (folder, name) = Split(path);
-            dynamic task = ((dynamic)Connect()).GetFolder(folder).GetTask(name);
+            dynamic task = Connect().GetFolder(folder).GetTask(name);
             // Assigning Enabled on the registered task applies the change without registering the
             // task again.
             task.Enabled = enabled;
