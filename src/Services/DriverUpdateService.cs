@@ -288,7 +288,7 @@ public static class DriverUpdateService
                 Manufacturer = Safe(() => (string)u.DriverManufacturer, ""),
                 Version = CatalogService.ParseVersionFromTitle(title)?.ToString() ?? "",
                 Date = Safe(() => ((DateTime)u.DriverVerDate).ToString("yyyy-MM-dd"), ""),
-                Size = DriverUpdateService.FormatSize(Safe(() => Convert.ToInt64(u.MaxDownloadSize), 0L)),
+                Size = FormatSize(Safe(() => Convert.ToInt64(u.MaxDownloadSize), 0L)),
                 SearchKey = CatalogService.SearchKey(Safe(() => (string)u.DriverHardwareID, "")) ?? "",
                 Update = u,
             });
@@ -350,8 +350,7 @@ public static class DriverUpdateService
         status($"Checking {queries.Count:N0} device(s) on the Microsoft Update Catalog...");
         try
         {
-            var q = queries;
-            result.Catalog = await Task.Run(() => CatalogService.Scan(q, log), ct).ConfigureAwait(true);
+            result.Catalog = await Task.Run(() => CatalogService.Scan(queries, log), ct).ConfigureAwait(true);
             result.CatalogOk = true;
         }
         catch (OperationCanceledException) { throw; }
@@ -439,15 +438,15 @@ public static class DriverUpdateService
             foreach (var item in windowsUpdate.Where(u =>
                 string.Equals(u.SearchKey, key, StringComparison.OrdinalIgnoreCase)))
             {
-                var w = ParseVersion(item.Version);
-                if (w != null) offers.Add(new Offer(item, null, w, ParseDate(item.Date)));
+                var updateVersion = ParseVersion(item.Version);
+                if (updateVersion != null) offers.Add(new Offer(item, null, updateVersion, ParseDate(item.Date)));
             }
 
             // The catalogue supplies at most one candidate per key.
-            if (catalog.TryGetValue(key, out var c))
+            if (catalog.TryGetValue(key, out var candidate))
             {
-                var c1 = ParseVersion(c.Version);
-                if (c1 != null) offers.Add(new Offer(null, c, c1, ParseDate(c.Date)));
+                var catalogVersion = ParseVersion(candidate.Version);
+                if (catalogVersion != null) offers.Add(new Offer(null, candidate, catalogVersion, ParseDate(candidate.Date)));
             }
 
             // A problem device accepts every offer whatever its version; for a working device
@@ -715,7 +714,7 @@ public static class DriverUpdateService
     {
         // Create returns a success flag and a message. The message is logged either way; the
         // caller gets only the flag.
-        var (ok, msg) = Core.RestorePoint.Create("QuanoNix driver update", 10);
+        var (ok, msg) = RestorePoint.Create("QuanoNix driver update", 10);
         log(msg);
         return ok;
     }

@@ -23,7 +23,7 @@ using QuanoNix.Models;
 using Windows.Management.Deployment;
 using WinAppPackage = Windows.ApplicationModel.Package;
 using WinAppPackageSignatureKind = Windows.ApplicationModel.PackageSignatureKind;
-using WingetProcess = System.Diagnostics.Process;
+using System.Diagnostics;
 
 namespace QuanoNix.Services
 {
@@ -446,7 +446,7 @@ namespace QuanoNix.Services
                 {
                     try
                     {
-                        using var process = WingetProcess.GetProcessById(running.Id);
+                        using var process = Process.GetProcessById(running.Id);
                         progress?.Report("Closing " + process.ProcessName + "...");
                         // Kill(true) ends the process together with its child processes.
                         // WaitForExit then waits at most 4000 ms before the next one.
@@ -483,7 +483,7 @@ namespace QuanoNix.Services
             // Only make this change for uninstallers we recognise, and only when they show a window.
             // Inventing switches for an unknown installer can do far more harm than a dialog would.
             var file = ExecutableName(command);
-            string? extra = null;
+            string extra;
             // NSIS names ("uninst.exe", "uninstall.exe") are checked before Inno's shorter "unins".
             if (file.Contains("uninst", StringComparison.OrdinalIgnoreCase)) extra = " /S";
             else if (file.Contains("unins", StringComparison.OrdinalIgnoreCase)) extra = " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART";

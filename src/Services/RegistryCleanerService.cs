@@ -136,21 +136,21 @@ namespace QuanoNix.Services
         {
             // Either spelling of the machine hive means the entry is machine-wide, so an
             // administrator is needed.
-            string kp = issue.KeyPath;
-            if (kp.StartsWith(@"HKLM\", StringComparison.OrdinalIgnoreCase) ||
-                kp.StartsWith(@"HKEY_LOCAL_MACHINE\", StringComparison.OrdinalIgnoreCase)) return true;
+            string keyPath = issue.KeyPath;
+            if (keyPath.StartsWith(@"HKLM\", StringComparison.OrdinalIgnoreCase) ||
+                keyPath.StartsWith(@"HKEY_LOCAL_MACHINE\", StringComparison.OrdinalIgnoreCase)) return true;
             // Any hive other than HKLM or HKCR, for example HKCU, needs no elevation.
-            if (!kp.StartsWith(@"HKCR\", StringComparison.OrdinalIgnoreCase) &&
-                !kp.StartsWith(@"HKEY_CLASSES_ROOT\", StringComparison.OrdinalIgnoreCase)) return false;
+            if (!keyPath.StartsWith(@"HKCR\", StringComparison.OrdinalIgnoreCase) &&
+                !keyPath.StartsWith(@"HKEY_CLASSES_ROOT\", StringComparison.OrdinalIgnoreCase)) return false;
 
             // The slash separates the hive name from the rest of the path. A bare "HKCR\" has its
             // slash as the last character, so there is no subpath to map and the answer is false.
-            int slash = kp.IndexOf('\\');
-            if (slash < 0 || slash == kp.Length - 1) return false;
+            int slash = keyPath.IndexOf('\\');
+            if (slash < 0 || slash == keyPath.Length - 1) return false;
             // Rewrites the HKCR path to its machine half, for example HKCR\CLSID\{x} becomes
             // HKLM\Software\Classes\CLSID\{x}. If RegPath cannot resolve that path, the answer is
             // false.
-            if (!RegPath.TryResolve(@"HKLM\Software\Classes\" + kp.Substring(slash + 1), out RegistryKey? root, out string? sub))
+            if (!RegPath.TryResolve(@"HKLM\Software\Classes\" + keyPath.Substring(slash + 1), out RegistryKey? root, out string? sub))
                 return false;
             using RegistryKey? key = root!.OpenSubKey(sub!);
             // A key-level issue needs admin when the machine copy of the key exists. A value-level
@@ -583,7 +583,7 @@ namespace QuanoNix.Services
                     string? brokenFile = null;
                     string? brokenName = null;
                     bool anyPointsUsable = false;
-                    foreach ((string sub, string newName) in new[] { ("InprocServer32", "COM server - DLL missing"),
+                    foreach ((string sub, string issueType) in new[] { ("InprocServer32", "COM server - DLL missing"),
                                                                       ("LocalServer32",  "COM server - program missing"),
                                                                       ("InprocHandler32","COM handler - DLL missing") })
                     {
@@ -600,7 +600,7 @@ namespace QuanoNix.Services
                             // InprocServer32, LocalServer32, InprocHandler32. Its file and type
                             // are what the row shows.
                             brokenFile ??= file;
-                            brokenName ??= newName;
+                            brokenName ??= issueType;
                         }
                         else anyPointsUsable = true;
                     }
@@ -637,15 +637,15 @@ namespace QuanoNix.Services
                     bool anyPointsUsable = false;
                     foreach (string version in SafeSubKeyNames(library))
                     {
-                        using RegistryKey? v = library.OpenSubKey(version);
-                        if (v == null) continue;
-                        foreach (string locale in SafeSubKeyNames(v))
+                        using RegistryKey? versionKey = library.OpenSubKey(version);
+                        if (versionKey == null) continue;
+                        foreach (string locale in SafeSubKeyNames(versionKey))
                         {
-                            using RegistryKey? l = v.OpenSubKey(locale);
-                            if (l == null) continue;
+                            using RegistryKey? localeKey = versionKey.OpenSubKey(locale);
+                            if (localeKey == null) continue;
                             foreach (string sub in new[] { "win32", "win64", "win64a" })
                             {
-                                using RegistryKey? leaf = l.OpenSubKey(sub);
+                                using RegistryKey? leaf = localeKey.OpenSubKey(sub);
                                 // A missing leaf key, or a default value that is not a string,
                                 // gives null and is skipped.
                                 string? raw = (leaf?.GetValue("") as string)?.Trim().Trim('"');
@@ -702,16 +702,16 @@ namespace QuanoNix.Services
                 cancellationToken.ThrowIfCancellationRequested();
                 // Only extension keys start with a dot; ProgID and class keys are skipped.
                 if (!extKey.StartsWith('.')) continue;
-                using RegistryKey? owp = classes.OpenSubKey(extKey + "\\OpenWithProgids");
-                if (owp == null) continue;
-                foreach (string progId in SafeValueNames(owp))
+                using RegistryKey? openWith = classes.OpenSubKey(extKey + "\\OpenWithProgids");
+                if (openWith == null) continue;
+                foreach (string progId in SafeValueNames(openWith))
                 {
                     if (string.IsNullOrWhiteSpace(progId)) continue;
                     if (progId.StartsWith("AppX", StringComparison.OrdinalIgnoreCase)) continue; // Store apps are never in HKCR\<progid>
-                    using RegistryKey? pk = classes.OpenSubKey(progId);
+                    using RegistryKey? progIdKey = classes.OpenSubKey(progId);
                     // Only the ProgID name under the extension's OpenWithProgids is removed; the
                     // extension key itself stays.
-                    if (pk == null)
+                    if (progIdKey == null)
                         add(new RegistryIssue("File association - program missing",
                             @"HKCR\" + extKey + @"\OpenWithProgids", progId, progId) { Category = "File association" });
                 }
