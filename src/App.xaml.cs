@@ -61,14 +61,14 @@ namespace QuanoNix
 
             // This path exits before ClaimInstance, so an unattended clean runs even while another
             // instance is open.
-            if (e.Args.Contains("--autoclean"))
+            if (e.Args.Contains(AutoCleanService.Argument))
             {
                 Rules = RuleStore.Load();
                 AutoCleanService.RunNow();
                 Environment.Exit(0);
                 return;
             }
-            StartInTray = e.Args.Contains("--tray");
+            StartInTray = e.Args.Contains(AutoCleanService.TrayArgument);
 
             // Re-launch elevated if admin launch is enabled and we are not already elevated.
             if (Settings.Current.RunAsAdministrator && !Elevation.IsElevated
