@@ -207,10 +207,10 @@ public partial class DriverUpdatesView : UserControl
     {
         // Sections are matched by their literal names. A row in another section whose State is
         // "fix" also counts as a problem, so the counts can overlap.
-        var outdated = _rows.Count(r => r.Section == "Outdated");
-        var optional = _rows.Count(r => r.Section == "Optional");
-        var problems = _rows.Count(r => r.Section == "No driver found" || r.State == "fix");
-        var upToDate = _rows.Count(r => r.Section == "Up to date");
+        var outdated = _rows.Count(r => r.Section == DriverRow.Outdated);
+        var optional = _rows.Count(r => r.Section == DriverRow.Optional);
+        var problems = _rows.Count(r => r.Section == DriverRow.Problems || r.State == "fix");
+        var upToDate = _rows.Count(r => r.Section == DriverRow.UpToDate);
 
         if (outdated > 0)
             Headline.Text = outdated == 1 ? "1 outdated driver found" : $"{outdated:N0} outdated drivers found";
@@ -312,14 +312,14 @@ public partial class DriverUpdatesView : UserControl
         var select = AllOutdatedSelected != true;
         // Only updatable rows in Outdated are touched. Clicking while the header is false or null
         // selects all of them; clicking while it is true clears them.
-        foreach (var row in _rows.Where(r => r.Section == "Outdated" && r.CanUpdate))
+        foreach (var row in _rows.Where(r => r.Section == DriverRow.Outdated && r.CanUpdate))
             row.Selected = select;
         UpdateSelectionCounts();
     }
 
     void UpdateSelectionCounts()
     {
-        var outdated = _rows.Where(r => r.Section == "Outdated" && r.CanUpdate).ToList();
+        var outdated = _rows.Where(r => r.Section == DriverRow.Outdated && r.CanUpdate).ToList();
         var outdatedSelected = outdated.Count(r => r.Selected);
         OutdatedSelectedCount = outdatedSelected;
         // For example, 3 updatable outdated rows with 2 ticked gives null; no outdated rows gives

@@ -437,7 +437,7 @@ namespace QuanoNix.Views
             bool recycle = App.Settings.Current.DeleteToRecycleBin;
             // Looks for a report item whose path is the literal "Recycle Bin", so the dialog can
             // warn that the bin itself will be emptied.
-            bool emptiesRecycleBin = _result.Junk.Items.Any(i => i.FullPath == "Recycle Bin");
+            bool emptiesRecycleBin = _result.Junk.Items.Any(i => i.FullPath == Scanner.RecycleBinPath);
 
             string msg = $"Delete about {PathUtil.FormatSize(_result.JunkBytes)} of junk?\n\n" +
                          $"{_result.JunkFiles:N0} file(s) will be {(recycle ? "moved to the Recycle Bin" : "deleted permanently")}.";

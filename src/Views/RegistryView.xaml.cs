@@ -217,12 +217,12 @@ public partial class RegistryView : UserControl
             CountText.Text = "Backing up and fixing...";
             // SetBusy(true) ran with no token source here, so Cancel stays hidden and the fix
             // cannot be stopped from the screen.
-            var (fixed_, failed, folder) = await Task.Run(() => _service.Fix(chosen));
+            var (fixedCount, failed, folder) = await Task.Run(() => _service.Fix(chosen));
             var failedNote = failed > 0
                 ? $"\n\n{failed:N0} could not be fixed. Most need administrator rights or are in use; " +
                   "details are in changes.log in the backup folder."
                 : "";
-            Dialog.Show($"Fixed {fixed_:N0} entr{(fixed_ == 1 ? "y" : "ies")}.{failedNote}\n\nBackup: {folder}",
+            Dialog.Show($"Fixed {fixedCount:N0} entr{(fixedCount == 1 ? "y" : "ies")}.{failedNote}\n\nBackup: {folder}",
                 "Registry Cleaner", MessageBoxButton.OK,
                 failed > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
         }
@@ -259,7 +259,7 @@ public partial class RegistryView : UserControl
                 // A restored backup must not be restorable a second time.
                 try
                 {
-                    var marker = System.IO.Path.Combine(latest, "UNDO-all-changes.reg");
+                    var marker = System.IO.Path.Combine(latest, RegistryCleanerService.UndoFileName);
                     // Passing true lets the rename replace an existing file with the UNDONE- name,
                     // and any error is swallowed because the restore itself has already succeeded.
                     System.IO.File.Move(marker,
