@@ -36,11 +36,11 @@ public partial class DashboardView : UserControl
                 + "Run a scan to look for caches, temporary files and other clutter."
             : "Everything looks tidy right now. Run a scan to look for caches, temporary files and other clutter.";
 
-        var last = App.Settings.Current;
+        var settings = App.Settings.Current;
         // The property pattern matches only a non-null LastCleanUtc and binds its value; null
         // means no cleanup has been recorded.
-        LastCleanText.Text = last.LastCleanUtc is { } when
-            ? $"Last cleanup on {when.ToLocalTime():g}: removed {last.LastDeletedCount:N0} file(s), about {PathUtil.FormatSize(last.LastFreedBytes)}."
+        LastCleanText.Text = settings.LastCleanUtc is { } when
+            ? $"Last cleanup on {when.ToLocalTime():g}: removed {settings.LastDeletedCount:N0} file(s), about {PathUtil.FormatSize(settings.LastFreedBytes)}."
             : "You have not run a cleanup yet.";
 
         // Reads like "Windows 10.22631" when Major is 10 and Build is 22631, followed by the
@@ -57,15 +57,15 @@ public partial class DashboardView : UserControl
 
         // The files tile and the freed-space tile both depend on the recorded cleanup time, so
         // they show data or dashes together.
-        if (last.LastCleanUtc is { } lastWhen)
+        if (settings.LastCleanUtc is { } lastWhen)
         {
-            KpiFilesValue.Text = last.LastDeletedCount.ToString("N0");
+            KpiFilesValue.Text = settings.LastDeletedCount.ToString("N0");
             // Shows the day number and the abbreviated month name in the current culture, with no
             // year.
             KpiFilesNote.Text = lastWhen.ToLocalTime().ToString("d MMM");
 
             // Uses CompactSize rather than FormatSize so the large tile number stays short.
-            KpiFreedValue.Text = CompactSize(last.LastFreedBytes);
+            KpiFreedValue.Text = CompactSize(settings.LastFreedBytes);
             KpiFreedNote.Text = "reclaimed";
         }
         else
@@ -151,15 +151,15 @@ public partial class DashboardView : UserControl
         // button state unchanged.
         try
         {
-            (int removals, int settings) = RecommendedSetupService.PendingCounts();
-            int total = removals + settings;
+            (int debloat, int privacy) = RecommendedSetupService.PendingCounts();
+            int total = debloat + privacy;
             RecommendedBtn.IsEnabled = true;
-            // With 3 removals and 5 settings, this reads "8 recommended change(s) are not on yet:
-            // 3 … and 5 …".
+            // With 3 debloat items and 5 privacy settings, this reads "8 recommended change(s) are
+            // not on yet: 3 … and 5 …".
             RecommendedText.Text = total == 0
                 ? "Everything recommended is already on. Open Telemetry & Ad Blocker or Debloat Windows to fine tune individual items."
-                : $"{total:N0} recommended change(s) are not on yet: {removals:N0} Windows debloat item(s) and "
-                  + $"{settings:N0} privacy/ad setting(s). One click applies them all, and every item can be switched "
+                : $"{total:N0} recommended change(s) are not on yet: {debloat:N0} Windows debloat item(s) and "
+                  + $"{privacy:N0} privacy/ad setting(s). One click applies them all, and every item can be switched "
                   + "back later.";
         }
         catch
@@ -177,10 +177,10 @@ public partial class DashboardView : UserControl
             return;
         }
 
-        (int removals, int settings) = RecommendedSetupService.PendingCounts();
+        (int debloat, int privacy) = RecommendedSetupService.PendingCounts();
         // The counts are read again at click time, so the confirmation matches the current state
         // rather than what the page last showed.
-        if (removals + settings == 0)
+        if (debloat + privacy == 0)
         {
             Dialog.Show("Everything recommended is already on. You can fine tune individual items on the Debloat "
                         + "Windows and Telemetry & Ad Blocker pages.", "Recommended setup",
@@ -190,7 +190,7 @@ public partial class DashboardView : UserControl
 
         // Any result other than OK, including closing the dialog, cancels.
         if (Dialog.Show($"Apply the recommended setup?\n\n"
-                        + $"{removals:N0} Windows debloat change(s) and {settings:N0} privacy/ad setting(s) will be "
+                        + $"{debloat:N0} Windows debloat change(s) and {privacy:N0} privacy/ad setting(s) will be "
                         + "turned on.\n\n"
                         + "This turns off Microsoft telemetry, ads, tips, suggested apps, Copilot, Recall and "
                         + "Click to Do, and stops promoted apps being installed. Explorer restarts so the changes "

@@ -90,7 +90,7 @@ public sealed class Dialog : Window
     // rather than hiding behind whatever is focused.
     static Window? FindOwner(Application app) =>
         app.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w.IsVisible && w is not Dialog) ??
-        (app.MainWindow is { IsVisible: true, IsLoaded: true } main ? (Window)main : null);
+        (app.MainWindow is { IsVisible: true, IsLoaded: true } main ? main : null);
 
     Dialog(string text, string caption, MessageBoxButton buttons, MessageBoxImage image)
     {

@@ -189,10 +189,9 @@ public partial class NetworkView : UserControl
             RenderTransform = _needle
         };
         GaugeCanvas.Children.Add(needleLine);
-        GaugeCanvas.Children.Add(new Ellipse { Width = 16, Height = 16, Fill = new SolidColorBrush(Color.FromRgb(0xE8, 0xEC, 0xF2)) , });
-        // The hub is the child just added; it is positioned afterwards by offsetting half its
-        // 16-pixel size.
-        var hub = (Ellipse)GaugeCanvas.Children[^1];
+        // The hub is positioned by offsetting half its 16-pixel size.
+        var hub = new Ellipse { Width = 16, Height = 16, Fill = new SolidColorBrush(Color.FromRgb(0xE8, 0xEC, 0xF2)) };
+        GaugeCanvas.Children.Add(hub);
         Canvas.SetLeft(hub, CenterX - 8);
         Canvas.SetTop(hub, CenterY - 8);
 
@@ -361,8 +360,8 @@ public partial class NetworkView : UserControl
 
         if (action.NeedsRestart)
         {
-            var ok = Dialog.Show(action.Title + " usually needs a restart to take effect.\n\nRun it now?", "Network repair", MessageBoxButton.OKCancel, MessageBoxImage.Question);
-            if (ok != MessageBoxResult.OK) return;
+            var answer = Dialog.Show(action.Title + " usually needs a restart to take effect.\n\nRun it now?", "Network repair", MessageBoxButton.OKCancel, MessageBoxImage.Question);
+            if (answer != MessageBoxResult.OK) return;
         }
 
         ((Button)sender).IsEnabled = false;

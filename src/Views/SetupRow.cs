@@ -59,12 +59,12 @@ public sealed class SetupRow : INotifyPropertyChanged
         var pub = app.Publisher.Length > 0 ? app.Publisher : "Unknown publisher";
         // Publisher "" with version "1.2" and size "30 MB" gives "Unknown publisher - 1.2 - 30
         // MB".
-        string ver = app.Version.Length > 0 ? $"{pub} - {app.Version}" : pub;
-        if (app.FormattedSize.Length > 0) ver += " - " + app.FormattedSize;
-        SubText = ver;
-        var f = app.Name.Trim();
+        string subText = app.Version.Length > 0 ? $"{pub} - {app.Version}" : pub;
+        if (app.FormattedSize.Length > 0) subText += " - " + app.FormattedSize;
+        SubText = subText;
+        var name = app.Name.Trim();
         // First character of the trimmed name in upper case; a blank name gives "?".
-        Initial = f.Length > 0 ? char.ToUpperInvariant(f[0]).ToString() : "?";
+        Initial = name.Length > 0 ? char.ToUpperInvariant(name[0]).ToString() : "?";
         SearchText = app.Name + " " + app.Publisher;
     }
 

@@ -964,10 +964,10 @@ public partial class SetupView : UserControl
                     {
                         // The Id is matched ignoring case, the same rule ApplyRememberedState
                         // uses, to find the box to untick.
-                        var box = _catalog.FirstOrDefault(c => string.Equals(c.App.Id, app.Id, StringComparison.OrdinalIgnoreCase));
-                        if (box is not null)
+                        var check = _catalog.FirstOrDefault(c => string.Equals(c.App.Id, app.Id, StringComparison.OrdinalIgnoreCase));
+                        if (check is not null)
                         {
-                            box.Box.IsChecked = false;
+                            check.Box.IsChecked = false;
                         }
                     }
 
@@ -981,12 +981,12 @@ public partial class SetupView : UserControl
                 AppendLog("Cleaning junk files...");
                 // A null result means the step was skipped or found nothing, so the report's junk
                 // fields keep their defaults.
-                var (freed, outcome) = await Task.Run(() => CleanJunk(ct), ct);
+                var (cleaned, outcome) = await Task.Run(() => CleanJunk(ct), ct);
                 AppendLog("    " + outcome);
-                if (freed is not null)
+                if (cleaned is not null)
                 {
-                    report.JunkBytesFreed = freed.FreedBytes;
-                    report.JunkFilesRemoved = freed.Deleted;
+                    report.JunkBytesFreed = cleaned.FreedBytes;
+                    report.JunkFilesRemoved = cleaned.Deleted;
                 }
             }
 

@@ -26,17 +26,17 @@ public partial class ShredderView : UserControl
 
     void Add_Click(object sender, RoutedEventArgs e)
     {
-        var d = new OpenFileDialog
+        var dialog = new OpenFileDialog
         {
             Title = "Choose files to shred",
             Multiselect = true,
         };
 
-        if (d.ShowDialog() != true)
+        if (dialog.ShowDialog() != true)
             return;
 
         // Paths already in the list are skipped, so choosing a file twice adds it only once.
-        foreach (var f in d.FileNames.Where(f => !_files.Contains(f)))
+        foreach (var f in dialog.FileNames.Where(f => !_files.Contains(f)))
             _files.Add(f);
     }
 

@@ -189,10 +189,10 @@ namespace QuanoNix.Views
         {
             List<DebloatChoice> choices = choiceIds
                 .Select(id => { DebloatChoice c; return _choiceById.TryGetValue(id, out c) ? c : null; })
-                .Where(c => c != null).Select(c => c).ToList();
+                .Where(c => c != null).ToList();
             List<DebloatTweak> tweaks = tweakIds
                 .Select(id => { DebloatTweak t; return _tweakById.TryGetValue(id, out t) ? t : null; })
-                .Where(t => t != null).Select(t => t).ToList();
+                .Where(t => t != null).ToList();
             // A section where no id resolves adds nothing, not even a header, and does not become
             // the current section.
             if (choices.Count + tweaks.Count == 0) return;
@@ -619,12 +619,12 @@ namespace QuanoNix.Views
             // 0 is clear and 255 is the full tint colour, so 50% transparency is roughly 127.
             int alpha = (int)Math.Round((100 - percent) / 100.0 * 255);
             // With accent 0,120,212 and alpha 51, the string is #0078D433.
-            string argb = AccentHex(alpha);
+            string color = AccentHex(alpha);
             try
             {
                 // A failed write returns before the restart, so the running helper keeps its old
                 // look.
-                MergeTranslucentSettings(path, argb);
+                MergeTranslucentSettings(path, color);
             }
             catch (Exception error)
             {
@@ -907,16 +907,16 @@ namespace QuanoNix.Views
                 return;
             }
             // Restore returns how many values were put back and the ones that could not be.
-            var (restored, missing) = StartLookService.Restore(_snapshot);
+            var (restored, errors) = StartLookService.Restore(_snapshot);
             // The snapshot is retaken from the values now in place and saved, so a following Undo
             // returns to this point rather than to an earlier state.
             _snapshot = StartLookService.Capture(_toggles.Select(t => t.Tweak), _choiceRows.Select(c => c.Choice));
             StartLookService.Save(_snapshot);
             RefreshAll();
             // N0 adds group separators to the count of restored values.
-            StatusText.Text = missing.Count == 0
+            StatusText.Text = errors.Count == 0
                 ? $"Undone: {restored:N0} value(s) put back exactly as they were. Press Restart Explorer to see it."
-                : $"Put back {restored:N0} value(s); {missing.Count} could not be restored.";
+                : $"Put back {restored:N0} value(s); {errors.Count} could not be restored.";
         }
 
         // ---- Current state ----

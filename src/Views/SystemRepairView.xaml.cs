@@ -76,14 +76,12 @@ public partial class SystemRepairView : UserControl
 
         _buttons.Add(run);
 
-        var card = new Border
+        return new Border
         {
             Style = (Style)FindResource("Card"),
             Margin = new Thickness(0, 0, 0, 8),
             Child = grid,
         };
-
-        return card;
     }
 
     private async void Run_Click(object sender, RoutedEventArgs e)

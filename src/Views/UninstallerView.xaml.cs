@@ -348,7 +348,7 @@ public partial class UninstallerView : UserControl
         // Reflects visible rows only: all selected gives true, none gives false, and a mix
         // gives null. No visible rows gives false, because visibleSelected is 0.
         SelectAllCheck.IsChecked = visible.Count > 0 && visibleSelected == visible.Count ? true
-            : visibleSelected == 0 ? false : (bool?)null;
+            : visibleSelected == 0 ? false : null;
     }
 
     private void ApplySort()
@@ -655,12 +655,10 @@ public partial class UninstallerView : UserControl
         // Some uninstallers return straight away and tidy up in the background without
         // giving us a process to wait on. In that case we cannot tell whether it worked,
         // so we carry on and let the leftover scan show whatever is still there.
-        bool uninstallerFinished = outcome.Completed;
-
         // The user is asked only when the uninstaller finished yet the program is still
         // listed. If it returned early, the scan runs without asking, but StillInstalled still
         // unticks the program's own items below.
-        if (outcome.StillInstalled && uninstallerFinished)
+        if (outcome.StillInstalled && outcome.Completed)
         {
             var choice = Dialog.Show(
                 $"{program.Name} still appears to be installed.\n\n" +
@@ -761,9 +759,9 @@ public partial class UninstallerView : UserControl
         lines.Add("Trace and registry backups:\n" + result.TraceFolder);
         lines.Add("Open the trace folder?");
 
-        var ok = Dialog.Show(string.Join("\n\n", lines), "Leftovers removed",
+        var answer = Dialog.Show(string.Join("\n\n", lines), "Leftovers removed",
             MessageBoxButton.YesNo, MessageBoxImage.Information);
-        if (ok == MessageBoxResult.Yes)
+        if (answer == MessageBoxResult.Yes)
             Start("explorer.exe", $"\"{result.TraceFolder}\"");
     }
 
