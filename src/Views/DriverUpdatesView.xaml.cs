@@ -103,8 +103,7 @@ public partial class DriverUpdatesView : UserControl
         Headline.Text = "Scanning...";
         EmptyText.Text = "Checking every device against Windows Update and the Microsoft Update Catalog...";
 
-        var finished = false;
-        await RunBusy(async () =>
+        var finished = await RunBusy(async () =>
         {
             DriverLog.Start("Driver scan");
 
@@ -125,7 +124,6 @@ public partial class DriverUpdatesView : UserControl
 
             ShowHeadline(result.Complete);
             StatusText.Text = "Scan finished. " + source;
-            finished = true;
         });
         // RunBusy has shown the error; the headline must not keep saying a scan is running.
         if (!finished)
@@ -649,8 +647,11 @@ public partial class DriverUpdatesView : UserControl
         });
     }
 
-    /// <summary>Wraps an operation in a busy state: no button can start another run while it is going.</summary>
-    async Task RunBusy(Func<Task> work)
+    /// <summary>
+    /// Wraps an operation in a busy state: no button can start another run while it is going.
+    /// Returns false when the operation stopped with an error.
+    /// </summary>
+    async Task<bool> RunBusy(Func<Task> work)
     {
         // IsIdle false also disables the row controls bound to it in the XAML.
         _busy = true;
@@ -663,6 +664,7 @@ public partial class DriverUpdatesView : UserControl
         try
         {
             await work();
+            return true;
         }
         catch (Exception ex)
         {
@@ -670,6 +672,7 @@ public partial class DriverUpdatesView : UserControl
             // async void handlers.
             Log("Error: " + ex.Message);
             StatusText.Text = "Stopped with an error. See details.";
+            return false;
         }
         finally
         {
